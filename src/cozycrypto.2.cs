@@ -1,0 +1,51 @@
+namespace CozyMQFramework
+{
+    public class cozycrypto
+    {
+        public byte[] bDst = new byte[CozyConstants.MAX_SIZE];
+
+        public virtual byte[] CozyCryptoMessageEncrypt(byte[] bSrc)
+        {
+            return bSrc;
+        }
+        public virtual byte[] CozyCryptoMessageDecrypt(byte[] bSrc, ref int iDstLen)
+        {
+            iDstLen = bSrc.Length;
+            return bSrc;
+        }
+
+        public virtual byte[] CozyCryptoMessageEncryptPayload(byte[] bSrc)
+        {
+            return bSrc;
+        }
+        public virtual byte[] CozyCryptoMessageDecryptPayload(byte[] bSrc, ref int iDstLen)
+        {
+            iDstLen = bSrc.Length;
+            return bSrc;
+        }
+    }
+
+    public class LZ4_Compress : cozycrypto
+    {
+
+        public override byte[] CozyCryptoMessageEncryptPayload(byte[] bSrc)
+        {
+            return LZ4.LZ4Codec.Encode(bSrc, 0, bSrc.Length);
+        }
+        public override byte[] CozyCryptoMessageDecryptPayload(byte[] bSrc, ref int iDstLen)
+        {
+            expand_if_needed(bSrc.Length);
+            iDstLen = LZ4.LZ4Codec.Decode(bSrc, 0, bSrc.Length, bDst, 0, CozyConstants.MAX_SIZE, false);
+            return bDst;
+        }
+        public void expand_if_needed(int size)
+        {
+            if (size > CozyConstants.MAX_SIZE)
+            {
+                CozyConstants.MAX_SIZE = size * 2;
+                bDst = null;
+                bDst = new byte[CozyConstants.MAX_SIZE];
+            }
+        }
+    }
+}
