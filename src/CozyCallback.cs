@@ -8,6 +8,8 @@ namespace CozyMQFramework
         {
             if (string.IsNullOrEmpty(strError))
                 return;
+
+            CozyMQ.Core.FileLogger.LogErrorSource(strCaption + " : " + strError);
         }
 
         public virtual void OnOpenApplication()
