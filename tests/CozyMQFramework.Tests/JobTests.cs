@@ -136,12 +136,17 @@ namespace CozyMQFramework.Tests
             Assert.False(main.AddDevice("NONE", "NO_SUCH_NAME", new CountingDeviceCallback()));
         }
 
-        [Fact]
-        public void Request_ReachesProvider_AndResponsesReachRequester()
+        //the second case compresses: LZ4_Compress on both clients, the broker reading its commands through LZ4
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Request_ReachesProvider_AndResponsesReachRequester(bool bLz4)
         {
-            using Servers servers = new Servers();
+            using Servers servers = new Servers(bLz4);
             cozyMain main = new cozyMain("RequestTest", servers.sAddressBook);
-            Dictionary<string, CountingDeviceCallback> devices = AddDevices(main, new CozyDeviceCallback(), "PROV", "REQ");
+            CozyDeviceCallback objTemplate = new CozyDeviceCallback { siEncryptCompressType = (short)(bLz4 ? 1 : 0) };
+            objTemplate.Set_DevCrypto(new LZ4_Compress());
+            Dictionary<string, CountingDeviceCallback> devices = AddDevices(main, objTemplate, "PROV", "REQ");
             Collector collector = new Collector();
             devices["PROV"].AddReqSCBmap("SVC_C", new Responder { main = main, sService = "SVC_C" });
             devices["REQ"].AddRespSCBmap("SVC_C", collector);
@@ -149,10 +154,11 @@ namespace CozyMQFramework.Tests
             RunPoller(main);
             Settle();
 
-            main.SendRequest("REQ", "SVC_C", Encoding.ASCII.GetBytes("ping"));
+            string sPayload = string.Concat(Enumerable.Repeat("ping ", 500));
+            main.SendRequest("REQ", "SVC_C", Encoding.ASCII.GetBytes(sPayload));
 
             TestUtil.WaitFor(() => collector.lReceived.Count == 2);
-            Assert.Equal(new[] { "S:re:ping", "D:end" }, collector.lReceived);
+            Assert.Equal(new[] { "S:re:" + sPayload, "D:end" }, collector.lReceived);
         }
 
         [Fact]
@@ -282,28 +288,6 @@ namespace CozyMQFramework.Tests
             TestUtil.WaitFor(() => callback.iReconnected == 1);
             Assert.Equal(1, callback.DeviceMeters.ReconCount);
             Assert.True(main.getDevice("DEV").isConnected());
-        }
-
-        [Fact]
-        public void Compression_PassesRequestAndResponseIntact()
-        {
-            using Servers servers = new Servers(true);
-            cozyMain main = new cozyMain("CompressionTest", servers.sAddressBook);
-            CozyDeviceCallback objLz4 = new CozyDeviceCallback { siEncryptCompressType = 1 };
-            objLz4.Set_DevCrypto(new LZ4_Compress());
-            Dictionary<string, CountingDeviceCallback> devices = AddDevices(main, objLz4, "PROV", "REQ");
-            Collector collector = new Collector();
-            devices["PROV"].AddReqSCBmap("SVC_I", new Responder { main = main, sService = "SVC_I" });
-            devices["REQ"].AddRespSCBmap("SVC_I", collector);
-            main.AddRegistration("PROV", "SVC_I");
-            RunPoller(main);
-            Settle();
-
-            string sPayload = string.Concat(Enumerable.Repeat("compress me ", 500));
-            main.SendRequest("REQ", "SVC_I", Encoding.ASCII.GetBytes(sPayload));
-
-            TestUtil.WaitFor(() => collector.lReceived.Count == 2);
-            Assert.Equal(new[] { "S:re:" + sPayload, "D:end" }, collector.lReceived);
         }
     }
 }
