@@ -29,8 +29,8 @@ namespace CozyStubs
                 if (sHead == "R CMD_LICENSE_CHECK")
                 {
                     string sAnswer = AesGcm256.AES_ENCRYPT("LICENSE_CHECK_FAILED", cozyMain.COZY_SERVERPASSCODE);
-                    WriteMessage(client, Encoding.ASCII.GetBytes((++_lUniq).ToString()), Encoding.ASCII.GetBytes("S CMD_LICENSE_CHECK"), Encoding.ASCII.GetBytes(sAnswer));
                     Console.WriteLine("licence: refused");
+                    WriteMessage(client, Encoding.ASCII.GetBytes((++_lUniq).ToString()), Encoding.ASCII.GetBytes("S CMD_LICENSE_CHECK"), Encoding.ASCII.GetBytes(sAnswer));
                 }
             }
         }
