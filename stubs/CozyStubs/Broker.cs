@@ -104,10 +104,11 @@ namespace CozyStubs
             }
             else if (sControl[0] == 'S' || sControl[0] == 'D')
             {
-                string sRouteKey = Encoding.ASCII.GetString(lFrames[0]);
+                //a response without frames before its control has no route key
+                string sRouteKey = lFrames.Count > 2 ? Encoding.ASCII.GetString(lFrames[0]) : null;
                 Client target = _dictClients.Values.FirstOrDefault(c => c.lHandoverKeys.Contains(sRouteKey))
                     ?? _dictClients.Values.FirstOrDefault(c => c.sIdentity == sRouteKey);
-                if (lFrames.Count > 2 && target != null)
+                if (target != null)
                     WriteMessage(target.tcp, bUniq, bControl, bPayload);
                 Console.WriteLine("broker: " + (sControl[0] == 'S' ? "response " : "end of response ") + sName + " for " + sRouteKey
                     + (target == null ? ": no such client" : " to " + target.sIdentity));
