@@ -535,6 +535,7 @@ namespace CozyMQFramework
 
             Connectionstring = "-1";
             bool recv_err = true;
+            Socket socket = null;
             try
             {
                 if (!string.IsNullOrEmpty(sAppName))
@@ -552,7 +553,7 @@ namespace CozyMQFramework
                 // Create a TCP/IP streamSocket.
                 CozyMQ.Core.FileLogger.LogDebugSource("Connecting to: " + ipAddress.ToString());
                 
-                Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 socket.NoDelay = true;
                 
                 socket.LingerState = new LingerOption(true, 0);
@@ -578,9 +579,10 @@ namespace CozyMQFramework
                 byte[] bytesReceived = new byte[4098];
                 int bytesRecv = socket.Receive(bytesReceived);
                 Connectionstring = System.Text.Encoding.ASCII.GetString(bytesReceived, 0, bytesRecv);
-                while (Connectionstring[Connectionstring.Length - 1] != '}')
+                int recvCount = bytesRecv;
+                while (recvCount > 0 && Connectionstring[Connectionstring.Length - 1] != '}')
                 {
-					int recvCount = socket.Receive(bytesReceived);
+					recvCount = socket.Receive(bytesReceived);
 					Connectionstring += System.Text.Encoding.ASCII.GetString(bytesReceived, 0, recvCount);
 					bytesRecv += recvCount;
 				}
@@ -600,6 +602,8 @@ namespace CozyMQFramework
             }
             catch (SocketException ex)
             {
+                if (socket != null)
+                    socket.Close();
 
                 if (recv_err == false)
                 {

@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using CozyStubs;
 using Xunit;
 
@@ -134,6 +137,22 @@ namespace CozyMQFramework.Tests
             Assert.False(cozyMain.GetConnectionStreams(servers.sAddressBook, "BROKER", out sConnectionString));
             Assert.Equal("{\"ip\":\"127.0.0.1\",\"port\":" + servers.broker.iPort + "}", sConnectionString);
             Assert.False(main.AddDevice("NONE", "NO_SUCH_NAME", new CountingDeviceCallback()));
+
+            //a book that closes before its answer is whole: nothing is found
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            cozyMain closing = new cozyMain("BookTest", "tcp://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+            foreach (string sAnswer in new[] { "", "{\"ip\"" })
+            {
+                Task<bool> added = Task.Run(() => closing.AddDevice("NONE", "BROKER", new CountingDeviceCallback()));
+                using (Socket peer = listener.AcceptSocket())
+                {
+                    peer.Receive(new byte[100]);
+                    peer.Send(Encoding.ASCII.GetBytes(sAnswer));
+                }
+                Assert.True(added.Wait(5000) && !added.Result);
+            }
+            listener.Stop();
         }
 
         //the second case compresses: LZ4_Compress on both clients, the broker reading its commands through LZ4
