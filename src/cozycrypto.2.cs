@@ -35,12 +35,14 @@ namespace CozyMQFramework
         public override byte[] CozyCryptoMessageDecryptPayload(byte[] bSrc, ref int iDstLen)
         {
             expand_if_needed(bSrc.Length);
-            iDstLen = LZ4.LZ4Codec.Decode(bSrc, 0, bSrc.Length, bDst, 0, CozyConstants.MAX_SIZE, false);
+            //a block decodes to at most 255 times its length: grow the buffer until it holds it
+            while ((iDstLen = LZ4.LZ4Codec.Decode(bSrc, 0, bSrc.Length, bDst, 0, bDst.Length, false)) < 0 && bDst.Length < bSrc.Length * 255L)
+                expand_if_needed(bDst.Length + 1);
             return bDst;
         }
         public void expand_if_needed(int size)
         {
-            if (size > CozyConstants.MAX_SIZE)
+            if (size > bDst.Length)
             {
                 CozyConstants.MAX_SIZE = size * 2;
                 bDst = null;

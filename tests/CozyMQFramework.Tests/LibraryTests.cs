@@ -68,16 +68,18 @@ namespace CozyMQFramework.Tests
         [Fact]
         public void LZ4Compress_GivesPayloadBack_AlsoPastMaxSize()
         {
-            LZ4_Compress lz4 = new LZ4_Compress();
+            LZ4_Compress lz4 = new LZ4_Compress(), other = new LZ4_Compress();
             byte[] bText = Encoding.ASCII.GetBytes(new string('a', 5000) + "end");
             byte[] bRandom = new byte[CozyConstants.MAX_SIZE + 100];
             new Random(7).NextBytes(bRandom);
+            byte[] bZeros = new byte[CozyConstants.MAX_SIZE * 3];
 
             Assert.True(lz4.CozyCryptoMessageEncryptPayload(bText).Length < 100);
-            foreach (byte[] bPayload in new[] { bText, bRandom })
+            //the zeros compress below MAX_SIZE and decode past it; other still has the buffer of the MAX_SIZE before
+            foreach ((LZ4_Compress codec, byte[] bPayload) in new[] { (lz4, bText), (lz4, bRandom), (lz4, bZeros), (other, bText) })
             {
                 int iLength = 0;
-                byte[] bOut = lz4.CozyCryptoMessageDecryptPayload(lz4.CozyCryptoMessageEncryptPayload(bPayload), ref iLength);
+                byte[] bOut = codec.CozyCryptoMessageDecryptPayload(lz4.CozyCryptoMessageEncryptPayload(bPayload), ref iLength);
                 Assert.Equal(bPayload, bOut.Take(iLength).ToArray());
             }
         }
