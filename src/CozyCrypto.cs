@@ -239,6 +239,7 @@ namespace CozyMQFramework
             }
             catch (Exception e1)
             {
+                ReturnValue = null;
                 Console.WriteLine(e1.Message);
                 Console.WriteLine(e1.StackTrace);
             }

@@ -60,6 +60,7 @@ namespace CozyMQFramework.Tests
 
             Assert.Equal("app|AB:CD:AE|host", AesGcm256.AES_DECRYPT(sEncrypted, "PASSCODE_0123456"));
             Assert.Equal("", AesGcm256.AES_DECRYPT(sEncrypted, "OTHER_PASSCODE_1"));
+            Assert.Null(AesGcm256.decrypt(AesGcm256.encrypt(Encoding.ASCII.GetBytes("app"), Encoding.ASCII.GetBytes("PASSCODE_0123456")), Encoding.ASCII.GetBytes("OTHER_PASSCODE_1")));
             Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", AesGcm256.SHA_ENCRYPT("abc", 1));
             Assert.Equal(BCSHA256.getSHA256(BCSHA256.getSHA256("abc")), AesGcm256.SHA_ENCRYPT("abc", 2));
             Assert.Equal("", AesGcm256.SHA_ENCRYPT("abc", 0));
