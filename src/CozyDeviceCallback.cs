@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using CozyMQSpace.Core.Utils;
 
@@ -246,9 +247,10 @@ namespace CozyMQFramework
 
         public CozyDeviceMeters _deviceMeters = new CozyDeviceMeters();
 
-        private static Dictionary<string, CozyServiceCallback> _ReqServiceCBMap = new Dictionary<string, CozyServiceCallback>();
-        private static Dictionary<string, CozyServiceCallback> _RespServiceCBMap = new Dictionary<string, CozyServiceCallback>();
-        public Dictionary<string[], CozyServiceCallback> _Subscriptions = new Dictionary<string[], CozyServiceCallback>();
+        private Dictionary<string, CozyServiceCallback> _ReqServiceCBMap = new Dictionary<string, CozyServiceCallback>();
+        private Dictionary<string, CozyServiceCallback> _RespServiceCBMap = new Dictionary<string, CozyServiceCallback>();
+        public Dictionary<string[], CozyServiceCallback> _Subscriptions = new Dictionary<string[], CozyServiceCallback>(
+            EqualityComparer<string[]>.Create((sKeyA, sKeyB) => sKeyA.SequenceEqual(sKeyB), sKey => string.Join("|", sKey).GetHashCode()));
         string[] sSubScriptionKey = new string[4];
     }
 }

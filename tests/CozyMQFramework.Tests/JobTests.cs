@@ -167,6 +167,7 @@ namespace CozyMQFramework.Tests
             objTemplate.Set_DevCrypto(new LZ4_Compress());
             Dictionary<string, CountingDeviceCallback> devices = AddDevices(main, objTemplate, "PROV", "REQ");
             Collector collector = new Collector();
+            new CozyDeviceCallback().Dispose();   //the end of another callback leaves these maps as they are
             devices["PROV"].AddReqSCBmap("SVC_C", new Responder { main = main, sService = "SVC_C" });
             devices["REQ"].AddRespSCBmap("SVC_C", collector);
             main.AddRegistration("PROV", "SVC_C");

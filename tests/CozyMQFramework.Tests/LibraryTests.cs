@@ -11,7 +11,7 @@ using CozyMQFramework;
 using CozyMQSpace.Core.Utils;
 using Xunit;
 
-//cozyMain's statics and the service callback maps are process-wide
+//cozyMain's statics are process-wide
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CozyMQFramework.Tests
