@@ -122,7 +122,8 @@ namespace CozyMQFramework
                     }
                 }
                 
-                objCallback.OnOpenApplication();
+                if (objCallback != null)
+                    objCallback.OnOpenApplication();
                 thrdRunPoller = new Thread(RunPoller);
                 StartPoller();
                 
