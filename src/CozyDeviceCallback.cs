@@ -30,10 +30,9 @@ namespace CozyMQFramework
 
         public short siEncryptCompressType = 0;
 
-        //used by _subClient.Receiveready callback
+        //used by cozyMain.RunPoller for each message it receives
         public void Client_ReceiveReady(Msg[] msg, int iRecvCount = 1)
         {
-            int Temp = 0;
             int ControlMsg_index = 0;
             int Payload_index = 0;
 
@@ -42,7 +41,6 @@ namespace CozyMQFramework
             byte[] Payload = null;
             byte[] ControlMsg = null;
 
-            Temp = iRecvCount - 3;
             ControlMsg_index = iRecvCount - 2;
             Payload_index = iRecvCount - 1;
 
@@ -54,30 +52,30 @@ namespace CozyMQFramework
 
             if (siEncryptCompressType != 0) //1 or 2
             {
-                byte[] pTemp, pControlTemp;
-                int iTempSize = 0, iControlSize = 0;
+                byte[] pPayloadTemp, pControlTemp;
+                int iPayloadSize = 0, iControlSize = 0;
 
                 pControlTemp = oCozyDevCrypt.CozyCryptoMessageDecrypt(ControlMsg, ref iControlSize);
-                pTemp = oCozyDevCrypt.CozyCryptoMessageDecryptPayload(Payload, ref iTempSize);
+                pPayloadTemp = oCozyDevCrypt.CozyCryptoMessageDecryptPayload(Payload, ref iPayloadSize);
 
-                if (pControlTemp == null || pTemp == null)
+                if (pControlTemp == null || pPayloadTemp == null)
                 {
                     return;
                 }
 
-                Msg xMsg1 = new Msg();
-                xMsg1.InitPool(iControlSize);
-                xMsg1.Put(pControlTemp, 0, iControlSize);
+                Msg msgControl = new Msg();
+                msgControl.InitPool(iControlSize);
+                msgControl.Put(pControlTemp, 0, iControlSize);
 
-                Msg xMsg2 = new Msg();
-                xMsg2.InitPool(iTempSize);
-                xMsg2.Put(pTemp, 0, iTempSize);
+                Msg msgPayload = new Msg();
+                msgPayload.InitPool(iPayloadSize);
+                msgPayload.Put(pPayloadTemp, 0, iPayloadSize);
 
-                ControlMsg = xMsg1.Data;
-                Payload = xMsg2.Data;
+                ControlMsg = msgControl.Data;
+                Payload = msgPayload.Data;
 
-                msg[Payload_index] = xMsg2;
-                msg[ControlMsg_index] = xMsg1;
+                msg[Payload_index] = msgPayload;
+                msg[ControlMsg_index] = msgControl;
             }
 
             char cMsgIdentity = Convert.ToChar(ControlMsg[0]);
