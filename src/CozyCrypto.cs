@@ -120,11 +120,9 @@ namespace CozyMQFramework
         public static string toHex(string asciiString)
         {
             string hex = string.Empty;
-            string lStrInput = asciiString;
-            foreach (char c in lStrInput)
+            foreach (char c in asciiString)
             {
-                int tmp = c;
-                hex += String.Format("{0:x2}", (uint)System.Convert.ToUInt32(tmp.ToString()));
+                hex += String.Format("{0:x2}", (uint)c);
             }
             return hex;
         }

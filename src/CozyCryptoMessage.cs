@@ -45,7 +45,6 @@ namespace CozyMQFramework
             if (size > bDst.Length)
             {
                 CozyConstants.MAX_SIZE = size * 2;
-                bDst = null;
                 bDst = new byte[CozyConstants.MAX_SIZE];
             }
         }

@@ -140,9 +140,9 @@ namespace CozyMQFramework
         {
             long frequency = Stopwatch.Frequency;
             long timestamp = Stopwatch.GetTimestamp();
-            double a = frequency / 1000000.0;
+            double ticksPerMicrosecond = frequency / 1000000.0;
 
-            return (long)(timestamp / a / 1000);
+            return (long)(timestamp / ticksPerMicrosecond / 1000);
         }
 
 
@@ -698,7 +698,7 @@ namespace CozyMQFramework
 
 		{
 
-			int iMaxSubs = Math.Max (iSubstringSize, iSubstringSize);
+			int iMaxSubs = iSubstringSize;
             List<byte> listByte = new List<byte>();
 			for (int i = 0; i < iMaxSubs; i++) {
 				if (i < sSubString.Length)					
@@ -796,9 +796,7 @@ namespace CozyMQFramework
               
                 // Mark ELSE in CIE
                 byte [] sMsg = new byte[bSubString.Length + 2];
-                string strMs = 'E'.ToString();
-                strMs += " ";
-                System.Text.Encoding.ASCII.GetBytes(strMs, 0, 2, sMsg, 0);
+                System.Text.Encoding.ASCII.GetBytes("E ", 0, 2, sMsg, 0);
                 System.Buffer.BlockCopy(bSubString, 0, sMsg, 2, bSubString.Length);
 
                 getDevice(sDeviceName).DeviceMeters.ElseSentCount++;
@@ -883,8 +881,7 @@ namespace CozyMQFramework
 		public int SendRequest (string sDeviceName, string sRequestName, byte[] bSubString, byte[] bEchoback = null)
 		{
 			// build msg
-			string sMsg = 'R'.ToString ();
-			sMsg += " " + sRequestName;
+			string sMsg = "R " + sRequestName;
 
 			if (getDevice(sDeviceName) != null)
 			{
@@ -898,8 +895,7 @@ namespace CozyMQFramework
 
 		public int SendResponse(string sDeviceName, string sRequestName, byte[] bPayLoad, List<Msg> lMsgEbId = null)
 		{
-			string sMsg = 'S'.ToString();
-			sMsg += " " + sRequestName;
+			string sMsg = "S " + sRequestName;
 
 			if (getDevice(sDeviceName) != null)
 				getDevice(sDeviceName).SendResponsePayload(sDeviceName, sMsg, bPayLoad, lMsgEbId);
@@ -908,8 +904,7 @@ namespace CozyMQFramework
 
 		public int SendEndResponse(string sDeviceName, string sRequestName, byte[] bPayLoad, List<Msg> lMsgEbId = null)
 		{
-			string sMsg = 'D'.ToString();
-			sMsg += " " + sRequestName;
+			string sMsg = "D " + sRequestName;
 
 			if (getDevice(sDeviceName) != null)
 				getDevice(sDeviceName).SendResponsePayload(sDeviceName, sMsg, bPayLoad, lMsgEbId);
