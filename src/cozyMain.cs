@@ -162,16 +162,16 @@ namespace CozyMQFramework
                     return  (int)((key - now) * 1000L);
                 
                 List<CozyDevice> lstDevice = m_timers[key];
-                foreach (CozyDevice lcs in lstDevice)
+                foreach (CozyDevice pCozyDevice in lstDevice)
                 {
-                    if (lcs.Connect(lcs._device_endpoint))
+                    if (pCozyDevice.Connect(pCozyDevice._device_endpoint))
                     {                       
-                        lcs._sDeviceConnectedTime = DateTime.Now.ToString("f");
-                        lcs.iReConnectCount++;
-                        lcs.bConnected = true;
-                        _SocketMap.Add(lcs.clientSocket.socket, lcs);
-                        lcs.Set_Identity_info();
-                        lcs.objCallback.Reconnected();
+                        pCozyDevice._sDeviceConnectedTime = DateTime.Now.ToString("f");
+                        pCozyDevice.iReConnectCount++;
+                        pCozyDevice.bConnected = true;
+                        _SocketMap.Add(pCozyDevice.clientSocket.socket, pCozyDevice);
+                        pCozyDevice.Set_Identity_info();
+                        pCozyDevice.objCallback.Reconnected();
                     }
                     else
                     {
@@ -181,7 +181,7 @@ namespace CozyMQFramework
                         if (!m_timers.ContainsKey(expiry))
                             m_timers.Add(expiry, new List<CozyDevice>());
                        
-                        m_timers[expiry].Add(lcs);
+                        m_timers[expiry].Add(pCozyDevice);
                     }
                 }                
                 lstDevice.Clear();
@@ -716,11 +716,11 @@ namespace CozyMQFramework
 
         public bool BeginBatchSend(string sDeviceName)
         {
-            CozyDevice lCoz = getDevice(sDeviceName);
-            if (lCoz != null)
+            CozyDevice pCozyDevice = getDevice(sDeviceName);
+            if (pCozyDevice != null)
             {
-                lCoz.PauseSend = true;
-                return lCoz.PauseSend;
+                pCozyDevice.PauseSend = true;
+                return pCozyDevice.PauseSend;
             }
             
             return false;
@@ -729,11 +729,11 @@ namespace CozyMQFramework
 
         public bool EndBatchSend(string sDeviceName)
         {
-            CozyDevice lCoz = getDevice(sDeviceName);
-            if (lCoz != null)
+            CozyDevice pCozyDevice = getDevice(sDeviceName);
+            if (pCozyDevice != null)
             {
-                lCoz.FlushBuffer();
-                return lCoz.PauseSend;
+                pCozyDevice.FlushBuffer();
+                return pCozyDevice.PauseSend;
             }
             return false;
         }
